@@ -26,13 +26,12 @@ namespace WindUnifier.Tests
             Overrides.UseCity = false;
             KSPTornadoWeather.Fresh = false;
             CloudsManager.GetObjectList().Clear();
-            string gameData = Start.LayOut(Path.Combine(AppContext.BaseDirectory, "KSP"));
+            string gameData = Start.LayOut(Path.Combine(AppContext.BaseDirectory, "KSP"), "EVE");
             string cfg = Path.Combine(gameData, "WindUnifier", "WindUnifier.cfg");
             if (config == null)
                 File.Delete(cfg);
             else
                 File.WriteAllText(cfg, "WINDUNIFIER_CONFIG\n{\n" + config + "\n}\n");
-            Directory.Delete(Path.Combine(gameData, "EVE"), true);
             Console.SetOut(Log);
             GameHost.Boot(gameData);
             // The plug-in's state lives on in this process: 30 s on, its first pass in flight
