@@ -95,7 +95,9 @@ namespace WindUnifier.Tests
 
         public static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
         {
-            Assert.True((expected - actual).magnitude <= tolerance, "expected " + expected + " but got " + actual);
+            Assert.Equal(expected.x, actual.x, tolerance);
+            Assert.Equal(expected.y, actual.y, tolerance);
+            Assert.Equal(expected.z, actual.z, tolerance);
         }
     }
 }
