@@ -12,17 +12,6 @@ public static class GameHost
 
     private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
 
-    static GameHost()
-    {
-        // A plug-in's reference to another GameData assembly binds to the copy already loaded.
-        AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
-        {
-            string wanted = new AssemblyName(e.Name).Name;
-            AssemblyLoader.LoadedAssembly found = AssemblyLoader.loadedAssemblies.Find(la => la.assembly.GetName().Name == wanted);
-            return found == null ? null : found.assembly;
-        };
-    }
-
     public static List<MonoBehaviour> Behaviours
     {
         get { return behaviours; }
@@ -111,14 +100,7 @@ public static class GameHost
             if (held.GetName().Name == name.Name)
                 return held;
         }
-        try
-        {
-            return Assembly.Load(name);
-        }
-        catch (FileNotFoundException)
-        {
-            return Assembly.LoadFrom(path);
-        }
+        return Assembly.LoadFrom(path);
     }
 
     private static void Call(MonoBehaviour behaviour, string message)
