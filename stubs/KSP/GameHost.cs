@@ -91,7 +91,7 @@ public static class GameHost
         return paths;
     }
 
-    /// <summary>One copy of each assembly per process: one the process already holds or can bind is used.</summary>
+    /// <summary>One copy of each assembly per process: one the process already holds is used as it is.</summary>
     private static Assembly Load(string path)
     {
         AssemblyName name = AssemblyName.GetAssemblyName(path);
