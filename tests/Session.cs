@@ -53,11 +53,7 @@ namespace WindUnifier.Tests
 
         public int Count(string text)
         {
-            string log = Log.ToString();
-            int count = 0;
-            for (int i = log.IndexOf(text, StringComparison.Ordinal); i >= 0; i = log.IndexOf(text, i + 1, StringComparison.Ordinal))
-                count++;
-            return count;
+            return Log.ToString().Split(text).Length - 1;
         }
 
         /// <summary>What FAR gets for the wind on the vessel's root part.</summary>
