@@ -22,7 +22,7 @@ namespace WindUnifier
         public void Awake()
         {
             Instance = this;
-            UnityEngine.Object.DontDestroyOnLoad(gameObject);
+            DontDestroyOnLoad(gameObject);
         }
 
         public void Start()
