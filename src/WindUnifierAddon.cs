@@ -71,11 +71,11 @@ namespace WindUnifier
             {
                 switch (la.name)
                 {
-                    case "KerbalWeatherProject": found.Add("KWP " + (la.assembly.GetName().Version != null ? la.assembly.GetName().Version.ToString() : null)); break;
-                    case "NaturalWeather":       found.Add("NaturalWeather " + (la.assembly.GetName().Version != null ? la.assembly.GetName().Version.ToString() : null)); break;
-                    case "KerbalWind":           found.Add("KerbalWind " + (la.assembly.GetName().Version != null ? la.assembly.GetName().Version.ToString() : null)); break;
-                    case "NaturesFury":          found.Add("NaturesFury " + (la.assembly.GetName().Version != null ? la.assembly.GetName().Version.ToString() : null)); break;
-                    case "FerramAerospaceResearch": found.Add("FAR " + (la.assembly.GetName().Version != null ? la.assembly.GetName().Version.ToString() : null)); break;
+                    case "KerbalWeatherProject": found.Add("KWP " + la.assembly.GetName().Version); break;
+                    case "NaturalWeather":       found.Add("NaturalWeather " + la.assembly.GetName().Version); break;
+                    case "KerbalWind":           found.Add("KerbalWind " + la.assembly.GetName().Version); break;
+                    case "NaturesFury":          found.Add("NaturesFury " + la.assembly.GetName().Version); break;
+                    case "FerramAerospaceResearch": found.Add("FAR " + la.assembly.GetName().Version); break;
                 }
             }
             Debug.Log("[WindUnifier] dependencies: " + (found.Count == 0 ? "none" : string.Join(", ", found.ToArray())));
