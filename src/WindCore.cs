@@ -171,7 +171,7 @@ namespace WindUnifier
             catch (Exception e)
             {
                 Active = false;
-                Debug.LogError("[WindUnifier] init failed, plugin disabled: " + (e == null ? null : e.ToString()));
+                Debug.LogError("[WindUnifier] init failed, plugin disabled: " + e);
             }
         }
 
