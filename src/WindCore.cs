@@ -383,7 +383,7 @@ namespace WindUnifier
         {
             try
             {
-                harmony.Patch(target, prefix, postfix, null, null);
+                harmony.Patch(target, prefix, postfix);
                 patchOk++;
             }
             catch (Exception e)
